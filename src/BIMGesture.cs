@@ -4,8 +4,8 @@ using UnityEngine;
 namespace BIMUnity
 {
 	/// <summary>
-	/// Turns raw Unity input into gesture events. Only touch handling runs from Update; the mouse
-	/// and keyboard handlers are never called in the code shown.
+	/// Turns raw Unity input into gesture events. Update runs the touch, mouse and keyboard
+	/// handlers every frame.
 	/// </summary>
 	public class BIMGesture : MonoBehaviour 
 	{
@@ -165,6 +165,10 @@ namespace BIMUnity
 			handleTouchRealTimeEvents();
 
 			handleTouchDelayEvents();
+
+			handleMouseEvents();
+
+			handleKeyboardEvents();
 		}
 
 		private void resetLasts(Touch[] touches)

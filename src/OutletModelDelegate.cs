@@ -1,0 +1,12 @@
+using SimpleJSON;
+
+namespace BIMUnity
+{
+    /// <summary>
+    /// A payload of an OutletModel: its own JSON.
+    /// </summary>
+    public interface OutletModelDelegate
+    {
+        JSONNode toModel();
+    }
+}
