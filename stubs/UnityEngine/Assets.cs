@@ -23,7 +23,7 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Shader shader { get; set; }
+        public Shader shader { get; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public void SetColor(string name, Color value) => _colors[name] = value;
@@ -48,10 +48,6 @@ namespace UnityEngine
     /// <summary>There is no framebuffer: a texture stays blank (all zero).</summary>
     public class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             if (width <= 0 || height <= 0)
@@ -151,19 +147,17 @@ namespace UnityEngine
 
     public class Font : Object
     {
-        public int fontSize { get; private set; }
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname, fontSize = size };
+        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font { name = fontname };
     }
 
     public static class Resources
     {
-        /// <summary>For Texture2D (or a base of it): Resources/path.png beside the running assembly,
-        /// sized from its IHDR; null when the file is missing or is no PNG, and for other types.</summary>
+        /// <summary>For Texture2D: Resources/path.png beside the running assembly, sized from its
+        /// IHDR; null when the file is missing or is no PNG.</summary>
         public static T Load<T>(string path) where T : Object
         {
             var file = Path.Combine(AppContext.BaseDirectory, "Resources", path + ".png");
-            if (!typeof(T).IsAssignableFrom(typeof(Texture2D)) || !File.Exists(file))
+            if (!File.Exists(file))
             {
                 return null;
             }

@@ -29,13 +29,10 @@ namespace UnityEngine
             Input.beginFrame();
             foreach (var behaviour in _behaviours.ToArray())
             {
-                if (!behaviour._destroyed && !behaviour._started && behaviour.enabled)
+                if (!behaviour._started)
                 {
                     behaviour._started = true;
-                    if (send(behaviour, "Start") is IEnumerator routine)
-                    {
-                        behaviour.StartCoroutine(routine);
-                    }
+                    send(behaviour, "Start");
                 }
             }
             sendAll("Update");
@@ -50,12 +47,6 @@ namespace UnityEngine
         /// and sets Screen back to 1024x768.</summary>
         public static void reset()
         {
-            foreach (var obj in _objects)
-            {
-                obj._destroyed = true;
-                obj._components.ForEach(c => c._destroyed = true);
-            }
-            _coroutines.ForEach(c => c._finished = true);
             _objects.Clear();
             _behaviours.Clear();
             _coroutines.Clear();
@@ -72,7 +63,7 @@ namespace UnityEngine
         {
             foreach (var behaviour in _behaviours.ToArray())
             {
-                if (!behaviour._destroyed && behaviour._started && behaviour.enabled)
+                if (behaviour._started)
                 {
                     send(behaviour, message);
                 }
@@ -93,14 +84,17 @@ namespace UnityEngine
         }
 
         /// <summary>Calls the script's parameterless method of that name (public or not), if any.</summary>
-        internal static object send(MonoBehaviour behaviour, string message)
+        internal static void send(MonoBehaviour behaviour, string message)
         {
             var key = (behaviour.GetType(), message);
             if (!_messages.TryGetValue(key, out MethodInfo method))
             {
                 _messages[key] = method = findMethod(key.Item1, message, null, 0);
             }
-            return method == null ? null : invoke(method, behaviour, null);
+            if (method != null)
+            {
+                invoke(method, behaviour, null);
+            }
         }
 
         /// <summary>An instance method of the type or its bases with argCount parameters (when 1,
@@ -112,8 +106,7 @@ namespace UnityEngine
                 foreach (var method in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var parameters = method.GetParameters();
-                    if (method.Name == name && parameters.Length == argCount && !method.IsGenericMethodDefinition
-                        && (argCount == 0 || (arg == null ? !parameters[0].ParameterType.IsValueType : parameters[0].ParameterType.IsInstanceOfType(arg))))
+                    if (method.Name == name && parameters.Length == argCount && (argCount == 0 || parameters[0].ParameterType.IsInstanceOfType(arg)))
                     {
                         return method;
                     }
@@ -125,11 +118,7 @@ namespace UnityEngine
         internal static object invoke(MethodInfo method, object target, object[] args) => method.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null);
     }
 
-    public class YieldInstruction
-    {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float _seconds;
 
@@ -139,12 +128,11 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    /// <summary>Yielding a Coroutine waits, after Update, until it has finished.</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour _owner;
         internal readonly string _methodName;
@@ -179,7 +167,7 @@ namespace UnityEngine
             {
                 return Time.time + 1e-4f >= _resumeTime;
             }
-            return _wait is Coroutine inner ? inner._finished : Time.frameCount >= _resumeFrame;
+            return Time.frameCount >= _resumeFrame;
         }
 
         /// <summary>Runs the routine on to its next yield and notes what it waits for.</summary>
@@ -233,8 +221,5 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.Error.WriteLine(message);
         public static void LogFormat(string format, params object[] args) => Console.Error.WriteLine(string.Format(format, args));
-        public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 }

@@ -24,24 +24,9 @@ namespace UnityEngine
 
     public class GUIContent
     {
-        public GUIContent()
-        {
-            text = "";
-        }
-
-        public GUIContent(string text)
-        {
-            this.text = text;
-        }
-
         public GUIContent(Texture image)
         {
-            text = "";
-            this.image = image;
         }
-
-        public string text { get; set; }
-        public Texture image { get; set; }
     }
 
     public class GUIStyleState
@@ -61,7 +46,6 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             font = other.font;
-            fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             normal = new GUIStyleState { textColor = other.normal.textColor };
             contentOffset = other.contentOffset;
@@ -71,7 +55,6 @@ namespace UnityEngine
         public static GUIStyle none => _none;
 
         public Font font { get; set; }
-        public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public Vector2 contentOffset { get; set; }
@@ -80,8 +63,7 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public GUIStyle label { get; set; } = new GUIStyle();
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle label { get; } = new GUIStyle();
     }
 
     /// <summary>Immediate mode without a renderer: nothing is drawn; buttons only report clicks.</summary>
@@ -103,16 +85,7 @@ namespace UnityEngine
             return Input.GetMouseButtonUp(0) && position.Contains(toGui(Input.mousePosition));
         }
 
-        public static bool Button(Rect position, string text)
-        {
-            return Button(position, new GUIContent(text), skin.button);
-        }
-
         public static void Label(Rect position, string text, GUIStyle style)
-        {
-        }
-
-        public static void Label(Rect position, string text)
         {
         }
 

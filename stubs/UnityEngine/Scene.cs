@@ -7,27 +7,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        internal bool _destroyed;
-
-        public virtual string name { get; set; } = "";
-
-        /// <summary>At once (not at the end of the frame): a GameObject leaves the scene with its
-        /// components, a component leaves its GameObject, scripts get OnDestroy and lose their
-        /// coroutines. A destroyed object does not compare equal to null.</summary>
-        public static void Destroy(Object obj)
-        {
-            if (obj != null && !obj._destroyed)
-            {
-                obj.destroy();
-            }
-        }
-
-        internal virtual void destroy()
-        {
-            _destroyed = true;
-        }
-
-        public override string ToString() => name + " (" + GetType().FullName + ")";
+        public string name { get; set; } = "";
     }
 
     /// <summary>Registered in the scene when created.</summary>
@@ -35,7 +15,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> _components = new List<Component>();
 
-        public GameObject(string name = "New Game Object")
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform { _gameObject = this };
@@ -45,12 +25,10 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
         /// <summary>A script's Awake runs at once; its Start comes with the next Engine.step.</summary>
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            var component = (Component)Activator.CreateInstance(type, true);
+            var component = (T)Activator.CreateInstance(typeof(T), true);
             component._gameObject = this;
             _components.Add(component);
             if (component is MonoBehaviour behaviour)
@@ -73,16 +51,6 @@ namespace UnityEngine
             }
             return default(T);
         }
-
-        internal override void destroy()
-        {
-            base.destroy();
-            Engine._objects.Remove(this);
-            foreach (var component in _components.ToArray())
-            {
-                component.destroy();
-            }
-        }
     }
 
     public class Component : Object
@@ -91,26 +59,8 @@ namespace UnityEngine
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject.transform;
-        public override string name { get => _gameObject.name; set => _gameObject.name = value; }
 
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-
-        internal override void destroy()
-        {
-            // A Transform goes only with its GameObject.
-            if (this is Transform && !_gameObject._destroyed)
-            {
-                return;
-            }
-            base.destroy();
-            _gameObject._components.Remove(this);
-            if (this is MonoBehaviour behaviour)
-            {
-                Engine._behaviours.Remove(behaviour);
-                behaviour.StopAllCoroutines();
-                Engine.send(behaviour, "OnDestroy");
-            }
-        }
     }
 
     /// <summary>No parenting and no scale: local and world values are the same.</summary>
@@ -119,9 +69,6 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Quaternion localRotation { get => rotation; set => rotation = value; }
-        public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
@@ -137,17 +84,12 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool _started;
 
         /// <summary>Runs the routine at once up to its first yield.</summary>
-        public Coroutine StartCoroutine(IEnumerator routine) => start(routine ?? throw new ArgumentNullException(nameof(routine)), null);
+        public Coroutine StartCoroutine(IEnumerator routine) => start(routine, null);
 
         public Coroutine StartCoroutine(string methodName) => startNamed(methodName, false, null);
 
@@ -166,27 +108,10 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (var coroutine in Engine._coroutines)
-            {
-                if (coroutine._owner == this)
-                {
-                    coroutine.stop();
-                }
-            }
-        }
-
         private Coroutine startNamed(string methodName, bool hasValue, object value)
         {
             var method = Engine.findMethod(GetType(), methodName, value, hasValue ? 1 : 0);
-            var routine = method == null ? null : Engine.invoke(method, this, hasValue ? new[] { value } : null) as IEnumerator;
-            if (routine == null)
-            {
-                Debug.LogError("Coroutine '" + methodName + "' couldn't be started!");
-                return null;
-            }
-            return start(routine, methodName);
+            return start((IEnumerator)Engine.invoke(method, this, hasValue ? new[] { value } : null), methodName);
         }
 
         private Coroutine start(IEnumerator routine, string methodName)
@@ -200,16 +125,16 @@ namespace UnityEngine
 
     /// <summary>Perspective over the whole screen with a vertical fieldOfView; projection and
     /// ray share the camera position as eye, so they invert each other.</summary>
-    public class Camera : Behaviour
+    public class Camera : Component
     {
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public float orthographicSize { get; set; } = 5f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         private float tanHalf => MathF.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
         private float aspect => (float)Screen.width / Screen.height;
 
-        /// <summary>The first enabled Camera in the scene, or null.</summary>
+        /// <summary>The first Camera in the scene, or null.</summary>
         public static Camera main
         {
             get
@@ -217,7 +142,7 @@ namespace UnityEngine
                 foreach (var obj in Engine._objects)
                 {
                     var camera = obj.GetComponent<Camera>();
-                    if (camera != null && camera.enabled)
+                    if (camera != null)
                     {
                         return camera;
                     }
@@ -241,18 +166,12 @@ namespace UnityEngine
         }
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-    }
-
     /// <summary>Axis-aligned: center is added to transform.position; rotation and scale are ignored.</summary>
-    public class BoxCollider : Collider
+    public class BoxCollider : Component
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.position + center, size);
+        public Bounds bounds => new Bounds(transform.position + center, size);
     }
 
     public class Renderer : Component
@@ -265,14 +184,13 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public float distance { get; set; }
         public Transform transform { get; set; }
-        public Collider collider { get; set; }
     }
 
     public static class Physics
     {
         public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray, out hitInfo, float.PositiveInfinity);
 
-        /// <summary>Nearest hit on the world bounds of the enabled BoxColliders in the scene. A ray
+        /// <summary>Nearest hit on the world bounds of the BoxColliders in the scene. A ray
         /// starting inside a box hits it where it leaves the box; on a tie the older collider wins.</summary>
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -282,10 +200,10 @@ namespace UnityEngine
             {
                 foreach (var component in obj._components)
                 {
-                    if (component is BoxCollider box && box.enabled && hitBox(ray, box.bounds, out float t) && t <= maxDistance && (!found || t < hitInfo.distance))
+                    if (component is BoxCollider box && hitBox(ray, box.bounds, out float t) && t <= maxDistance && (!found || t < hitInfo.distance))
                     {
                         found = true;
-                        hitInfo = new RaycastHit { point = ray.GetPoint(t), distance = t, transform = box.transform, collider = box };
+                        hitInfo = new RaycastHit { point = ray.GetPoint(t), distance = t, transform = box.transform };
                     }
                 }
             }
