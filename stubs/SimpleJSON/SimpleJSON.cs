@@ -17,18 +17,11 @@ namespace SimpleJSON
         public virtual JSONNode this[string key]
         {
             get { return null; }
-            set { }
         }
 
         public virtual JSONNode this[int index]
         {
             get { return null; }
-            set { }
-        }
-
-        public virtual int Count
-        {
-            get { return 0; }
         }
 
         public virtual bool IsArray
@@ -183,12 +176,6 @@ namespace SimpleJSON
                 int index = _items.FindIndex(item => item.Key == key);
                 return index < 0 ? null : _items[index].Value;
             }
-            set { Add(key, value); }
-        }
-
-        public override int Count
-        {
-            get { return _items.Count; }
         }
 
         /// <summary>
@@ -224,12 +211,6 @@ namespace SimpleJSON
         public override JSONNode this[int index]
         {
             get { return index >= 0 && index < _items.Count ? _items[index] : null; }
-            set { _items[index] = value; }
-        }
-
-        public override int Count
-        {
-            get { return _items.Count; }
         }
 
         public override bool IsArray
