@@ -54,8 +54,8 @@ namespace BIMUnity
 
         private void Start()
         {
-            // Subscribes in Start and never unsubscribes, so the gesture source keeps this canvas
-            // referenced after it is destroyed.
+            // Subscribes in Start and unsubscribes in OnDestroy, so a destroyed canvas gets no more
+            // gesture events.
             AppDelegate.instance.gesture.touchTapEvent += touchTapped;
             AppDelegate.instance.gesture.touchLongPressEvent += touchPressed;
             AppDelegate.instance.gesture.keyboardEvent += keyboardDown;
@@ -64,6 +64,13 @@ namespace BIMUnity
             _showMarks = false;
             //init objectAnnotation
             initObjectAnnotation();
+        }
+
+        private void OnDestroy()
+        {
+            AppDelegate.instance.gesture.touchTapEvent -= touchTapped;
+            AppDelegate.instance.gesture.touchLongPressEvent -= touchPressed;
+            AppDelegate.instance.gesture.keyboardEvent -= keyboardDown;
         }
 
         /// <summary>
@@ -478,6 +485,7 @@ namespace BIMUnity
             mImage.ReadPixels(mRect, 0, 0);
             mImage.Apply();
             var mBytes = mImage.EncodeToPNG();
+            Destroy(mImage);
             File.WriteAllBytes(mFileName, mBytes);
         }
 

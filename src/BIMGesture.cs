@@ -195,10 +195,11 @@ namespace BIMUnity
 					resetLasts(Input.touches);
 				}
 
-				// Moving more than 5 pixels cancels any pending tap or long press.
-				if (Vector2.Distance(_lasts[0].position, Input.touches[0].position) > 5f)
+				// Moving more than 5 pixels from where the touch began cancels any pending tap or
+				// long press, however slowly the finger moves.
+				if (_touchEvent != null)
 				{
-					if (_touchEvent != null)
+					if (Vector2.Distance(_touchEvent.beginTouch.position, Input.touches[0].position) > 5f)
 					{
 						_touchEvent.invalidate();
 					}
@@ -282,8 +283,10 @@ namespace BIMUnity
 			}
 			else
 			{
+				// A second finger turns the touch into a two-finger gesture, so its pending tap
+				// or long press is dropped.
 				if (_touchEvent != null &&
-				    _touchEvent.status == TouchDelayEventStatus.Invalidate)
+				    (_touchEvent.status == TouchDelayEventStatus.Invalidate || Input.touchCount > 1))
 				{
 					_touchEvent = null;
 					StopCoroutine("marginTouch");

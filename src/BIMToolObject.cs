@@ -446,9 +446,15 @@ public sealed class BIMServerClient : IDisposable
                 Loom.QueueOnMainThread(()=>
                 {
                     // A percent of 0 here marks this call as the metadata delivery rather than
-                    // progress.
-                    responseAction(metaData, 0f);
-                    _semaphore.Release();
+                    // progress. The worker is released even when there is no callback or it throws.
+                    try
+                    {
+                        if (responseAction != null) responseAction(metaData, 0f);
+                    }
+                    finally
+                    {
+                        _semaphore.Release();
+                    }
                 });
                 
                 _semaphore.WaitOne();

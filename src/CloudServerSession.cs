@@ -168,6 +168,9 @@ namespace BIMUnity
                 }
                 else
                 {
+                    // closeSocket detaches socketDidClose, so the failure is reported here.
+                    hasReportComplete = true;
+                    _sessionCallback(this, new Exception("error frame data"), e.RawData, fragmentCount);
                     prefixLog("close session due to error frame data");
                     closeSocket();
                 }

@@ -5,6 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
 using BIMServer;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -25,17 +28,22 @@ namespace BIMUnity.Tests
 
         public BIMServerTests()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
+            int port = freePort();
             _server = new BIMServerStandIn(port, "session-token", Path.Combine(AppContext.BaseDirectory, "model.json"));
             _server.start();
             _model.token = "session-token";
             _model.httpURL = "http://127.0.0.1:" + port;
             _model.wsURL = "ws://127.0.0.1:" + port;
             _model.poid = (long)_file["poid"];
+        }
+
+        private static int freePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
@@ -143,6 +151,29 @@ namespace BIMUnity.Tests
             Assert.Equal((session, 0L), (failure.session, failure.count));
             session.closeTopicSession();
             Assert.Empty(_calls);
+
+            // A stream peer that sends one empty binary frame: the session reports one failure.
+            HttpListener peer = new HttpListener();
+            int port = freePort();
+            peer.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            peer.Start();
+            Task.Run(async () =>
+            {
+                WebSocket socket = (await (await peer.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+                await Task.Delay(200); // as the stand-in waits after a socket opens
+                await socket.SendAsync(new ArraySegment<byte>(new byte[0]), WebSocketMessageType.Binary, true, CancellationToken.None);
+                while ((await socket.ReceiveAsync(new ArraySegment<byte>(new byte[4096]), CancellationToken.None)).MessageType != WebSocketMessageType.Close) { }
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            });
+            _model.wsURL = "ws://127.0.0.1:" + port;
+            session = startSession(BIMServerAPI.applySerializerId(_model, BIMServerAPI.BinaryGeomMessagingPlugin), out topicId);
+
+            failure = nextCall();
+            Assert.IsType<Exception>(failure.frame);
+            Assert.Equal((session, 0L), (failure.session, failure.count));
+            lock (Globals.socketLock) { }
+            Assert.Empty(_calls);
+            peer.Stop();
         }
     }
 }

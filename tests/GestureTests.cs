@@ -127,6 +127,16 @@ namespace BIMUnity.Tests
 
             Assert.Contains("drag (100.00, 100.00) (130.00, 100.00)", _events);
             Assert.DoesNotContain(_events, e => e.StartsWith("tap"));
+
+            // A slow drag, 3 pixels a frame, cancels the tap as well.
+            for (int index = 0; index <= 20; index++)
+            {
+                Input.setTouches(touch(100f + 3f * index, 100f, index == 0 ? TouchPhase.Began : TouchPhase.Moved));
+                steps(1);
+            }
+            Input.setTouches();
+            steps(60);
+            Assert.DoesNotContain(_events, e => e.StartsWith("tap"));
         }
 
         [Fact]
@@ -142,6 +152,17 @@ namespace BIMUnity.Tests
             steps(1);
 
             Assert.Equal(new[] { "move (120.00, 100.00)", "zoom (90.00, 100.00)" }, _events);
+
+            // A second finger landing a frame after the first gives no tap.
+            Input.setTouches();
+            steps(1);
+            Input.setTouches(touch(100f, 100f, TouchPhase.Began));
+            steps(1);
+            Input.setTouches(touch(100f, 100f, TouchPhase.Stationary), touch(200f, 100f, TouchPhase.Began));
+            steps(30);
+            Input.setTouches();
+            steps(60);
+            Assert.DoesNotContain(_events, e => e.StartsWith("tap"));
         }
 
         [Fact]

@@ -8,6 +8,11 @@ namespace UnityEngine
     public class Object
     {
         public string name { get; set; } = "";
+
+        /// <summary>Called for textures alone, which hold no native memory here: nothing to free.</summary>
+        public static void Destroy(Object obj)
+        {
+        }
     }
 
     /// <summary>Registered in the scene when created.</summary>
