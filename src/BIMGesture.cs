@@ -305,7 +305,7 @@ namespace BIMUnity
 
 			if (Input.touchCount == 1)
 			{
-				yield return new WaitForSeconds(1f);
+				yield return new WaitForSeconds(_longPressInterval);
 			}
 
 			StopCoroutine("marginTouch");

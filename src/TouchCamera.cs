@@ -63,9 +63,9 @@ public class TouchCamera : MonoBehaviour
                 // the fingers in place.
                 transform.position += transform.TransformDirection((Vector3)((oldTouchPositions[0] + oldTouchPositions[1] - screen) * Camera.main.orthographicSize / screen.y));
                 // The 2D cross product over both lengths gives the sine of the turn. The clamp
-                // keeps rounding inside Asin's range, and dividing by the radians-per-degree value
-                // converts the angle to degrees.
-                transform.localRotation *= Quaternion.Euler(new Vector3(0, 0, Mathf.Asin(Mathf.Clamp((oldTouchVector.y * newTouchVector.x - oldTouchVector.x * newTouchVector.y) / oldTouchDistance / newTouchDistance, -1f, 1f)) / 0.0174532924f));
+                // keeps rounding inside Asin's range, and dividing by Mathf.Deg2Rad converts the
+                // angle to degrees.
+                transform.localRotation *= Quaternion.Euler(new Vector3(0, 0, Mathf.Asin(Mathf.Clamp((oldTouchVector.y * newTouchVector.x - oldTouchVector.x * newTouchVector.y) / oldTouchDistance / newTouchDistance, -1f, 1f)) / Mathf.Deg2Rad));
                 // Spreading the fingers from 100 to 200 px halves the size, which zooms in by a
                 // factor of 2.
                 Camera.main.orthographicSize *= oldTouchDistance / newTouchDistance;

@@ -13,7 +13,7 @@ using Xunit;
 namespace BIMUnity.Tests
 {
     /// <summary>
-    /// The canvas jobs from the start: the example's scene (main camera with TouchCamera looking at the
+    /// The canvas from the start: the example's scene (main camera with TouchCamera looking at the
     /// model's wall, an object with AppDelegate) and its input lines; reads what the hosting app
     /// printed. (512, 384) is on the wall 1002, (698, 384) on the window 1004, (5, 760) on nothing.
     /// </summary>
