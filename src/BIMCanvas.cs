@@ -451,7 +451,7 @@ namespace BIMUnity
             _annotations.Add(_editingMark);
             // The capture waits for end of frame, so the file is written after this method
             // returns.
-            StartCoroutine(screenShot(new Rect(0f, 0f, Screen.width, Screen.height), (string) mURL));
+            StartCoroutine(screenShot(new Rect(0f, 0f, Screen.width, Screen.height), mURL));
             var rect = new Rect(screenPosition.x, Screen.height - screenPosition.y - 44, 88, 88);
             var model = new OutletModel<OutletEventModel>(new OutletEventModel("tap", rect, wrapOutletJSON(_editingMark,"add")));
             Outlets.instance.StartCoroutine("unityAnnotationEvent", model);

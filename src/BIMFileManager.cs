@@ -176,11 +176,9 @@ namespace BIMUnity
             // stops.
             _binWriter.Flush();
 
-            FileURL dest = _workPath + offsetFile;
-
             if (_textWriter == null)
 			{
-                _textWriter = new StreamWriter(dest, true);
+                _textWriter = new StreamWriter(offsetPath, true);
             }
 
             _textWriter.WriteLine(bytes.Length);

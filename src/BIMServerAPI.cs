@@ -123,8 +123,7 @@ namespace BIMUnity
                                     tmpList.Add(productInfo);
                                 }
                             }
-                            BIMMetaSortedIndex di = new BIMMetaSortedIndex(tmpList.ToArray());
-                            return di;
+                            return new BIMMetaSortedIndex(tmpList.ToArray());
                         }
                     }
                 };

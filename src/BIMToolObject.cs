@@ -567,7 +567,7 @@ public sealed class BIMServerClient : IDisposable
                             count > 3000 ? 4f :
                             count > 100 ? 5f
                             : 6f;
-                        float allCount = (float)count / splitCount;
+                        float allCount = count / splitCount;
 
                         // Written chunks map onto 0.3 to 1.0; e.g. 625 of 1250 chunks gives 0.5 ×
                         // 0.7 + 0.3 = 0.65.

@@ -196,8 +196,7 @@ namespace BIMUnity
 
         void prefixLog(string format, params object[] args)
         {
-            string str = "Session : " + _serialId + " :" + format;
-            Debug.LogFormat(str, args);
+            Debug.LogFormat("Session : " + _serialId + " :" + format, args);
         }
     }
 }
