@@ -344,9 +344,9 @@ namespace BIMUnity
 
             string query_result = syncJson(model, "org.bimserver.PluginInterface", "getSerializerByPluginClassName", parameters);
             JObject queryObject = JObject.Parse(query_result);
-            var topicId = queryObject.SelectToken("response.result.oid");
-            if (topicId == null) { throw parseException(query_result); }
-            return (long)topicId;
+            var serializerOid = queryObject.SelectToken("response.result.oid");
+            if (serializerOid == null) { throw parseException(query_result); }
+            return (long)serializerOid;
         }
 
         /// <summary>
@@ -359,9 +359,9 @@ namespace BIMUnity
 
             string query_result = syncJson(model, "org.bimserver.ServiceInterface", "getProjectByPoid", parameters);
             JObject queryObject = JObject.Parse(query_result);
-            var topicId = queryObject.SelectToken("response.result.lastRevisionId");
-            if (topicId == null) { throw parseException(query_result); }
-            return (long)topicId;
+            var lastRevisionId = queryObject.SelectToken("response.result.lastRevisionId");
+            if (lastRevisionId == null) { throw parseException(query_result); }
+            return (long)lastRevisionId;
         }
     }
 }

@@ -430,15 +430,15 @@ public sealed class BIMServerClient : IDisposable
 
                 _downloadAction(null, 0.08f);
 
-                string metaPath = BIMServerSession.syncLargeMetaDownload(_server, _serializerOid, topicId);
+                string metaJson = BIMServerSession.syncLargeMetaDownload(_server, _serializerOid, topicId);
 
                 _downloadAction(null, 0.16f);
 
-                AppDelegate.instance.fileManager.writeMetaData(metaPath);
+                AppDelegate.instance.fileManager.writeMetaData(metaJson);
 
                 _downloadAction(null, 0.2f);
 
-                BIMMetaData metaData = new BIMMetaData(metaPath);
+                BIMMetaData metaData = new BIMMetaData(metaJson);
 
                 // The parsed metadata is delivered on the main thread, and the worker blocks on
                 // the semaphore until that callback has returned before asking for the geometry
